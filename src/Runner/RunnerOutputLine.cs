@@ -15,7 +15,7 @@ public sealed record RunnerOutputLine(
     /// Only log lines keep the stderr flag; structured kinds always set it false.
     /// </summary>
     public static RunnerOutputLine Log(string text, bool stderr) =>
-        new(RunnerOutputKind.Log, text, null, stderr);
+        new(RunnerOutputKind.PlainLog, text, null, stderr);
 
     public static RunnerOutputLine StructuredEvent(JsonElement payload) =>
         new(RunnerOutputKind.RunnerEvent, null, payload, false);

@@ -89,7 +89,7 @@ public sealed class RunnerProcessManager
         if (_registry.TryGet(message.TaskId, out _))
         {
             _logger.LogWarning("Duplicate task_id rejected. task_id={TaskId}", message.TaskId);
-            _state.QueueOutbound(OutgoingMessages.TaskAck(message.TaskId, message.OperationRunId, accepted: false, reason: "duplicate_task_id"));
+            _state.QueueOutbound(OutgoingMessages.TaskAck(message.TaskId, message.OperationRunId, accepted: false, error: "duplicate_task_id"));
             return Task.CompletedTask;
         }
 
@@ -101,7 +101,7 @@ public sealed class RunnerProcessManager
                 ? "duplicate_task_id"
                 : "local_runner_busy";
             _logger.LogWarning("Local Runner admission rejected. task_id={TaskId} reason={Reason}", message.TaskId, reason);
-            _state.QueueOutbound(OutgoingMessages.TaskAck(message.TaskId, message.OperationRunId, accepted: false, reason: reason));
+            _state.QueueOutbound(OutgoingMessages.TaskAck(message.TaskId, message.OperationRunId, accepted: false, error: reason));
             return Task.CompletedTask;
         }
 
@@ -416,7 +416,7 @@ public sealed class RunnerProcessManager
             }
 
             line = TruncateLine(raw);
-            _jsonLog.AppendRunnerLine(context.TaskId, isError: false, line);
+            _jsonLog.AppendRunnerLine(context.TaskId, stderr: false, line);
             _logger.LogDebug("Runner stdout: {Line}", line);
 
             if (parsed.Kind == RunnerOutputKind.RunnerEvent && parsed.Payload.HasValue)
@@ -448,8 +448,8 @@ public sealed class RunnerProcessManager
         var payloadCount = AgentEventSpool.PayloadCount(spooled.PayloadJson);
         _jsonLog.AppendRunnerLine(
             context.TaskId,
-            isError: false,
-            text: $"task_event event_type={spooled.EventType} event_id={spooled.EventId} payload_count={payloadCount}");
+            stderr: false,
+            line: $"task_event event_type={spooled.EventType} event_id={spooled.EventId} payload_count={payloadCount}");
         _logger.LogDebug(
             "Runner stdout task_event parsed. event_type={EventType} event_id={EventId} task_id={TaskId} operation_run_id={OperationRunId} payload_count={PayloadCount}",
             spooled.EventType,
@@ -473,7 +473,7 @@ public sealed class RunnerProcessManager
 
             line = TruncateLine(line);
             context.TouchRunnerOutput();
-            _jsonLog.AppendRunnerLine(context.TaskId, isError: true, line);
+            _jsonLog.AppendRunnerLine(context.TaskId, stderr: true, line);
             // Lines containing " - INFO - " or " - DEBUG - " are written to the task log only, and
             // never counted in the summary or forwarded as errors.
             if (IsInformationalStderrLine(line))

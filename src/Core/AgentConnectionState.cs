@@ -1,0 +1,8 @@
+namespace SellerBot.Agent.Core;
+
+public enum AgentConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+}

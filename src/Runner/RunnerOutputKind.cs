@@ -1,0 +1,10 @@
+namespace SellerBot.Agent.Runner;
+
+public enum RunnerOutputKind
+{
+    PlainLog,
+    RunnerEvent,
+    RunnerResult,
+    TaskLog,
+    TaskEvent,
+}

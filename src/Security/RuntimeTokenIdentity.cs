@@ -1,0 +1,3 @@
+namespace SellerBot.Agent.Security;
+
+public sealed record RuntimeTokenIdentity(string MachineId, string AgentAuthSecret);

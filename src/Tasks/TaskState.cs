@@ -1,0 +1,8 @@
+namespace SellerBot.Agent.Tasks;
+
+public enum TaskState
+{
+    Accepted,
+    Running,
+    Stopping,
+}
