@@ -138,13 +138,21 @@ public sealed class RunnerProcessManager
         context.State = TaskState.Stopping;
 
         var process = context.Process;
-        if (process is not null && !process.HasExited)
+        try
         {
-            // Only a hard stop kills the process tree.
-            if (message.Hard)
+            if (process is not null && !process.HasExited)
             {
-                await _processTreeKiller.KillTreeAsync(process.Id, context.TaskId, cancellationToken);
+                // Only a hard stop kills the process tree.
+                if (message.Hard)
+                {
+                    await _processTreeKiller.KillTreeAsync(process.Id, context.TaskId, cancellationToken);
+                }
             }
+        }
+        catch (InvalidOperationException)
+        {
+            // The runner already exited and its process was released before the task left the
+            // registry, so there is nothing left to kill.
         }
     }
 
@@ -429,7 +437,7 @@ public sealed class RunnerProcessManager
             }
             else if (_config.ForwardRunnerLogsToServer && parsed.Kind == RunnerOutputKind.PlainLog)
             {
-                _state.QueueOutbound(OutgoingMessages.RunnerEvent(context.TaskId, context.OperationRunId, "info", "stdout", parsed.Text ?? ""));
+                _state.QueueOutbound(OutgoingMessages.RunnerEvent(context.TaskId, context.OperationRunId, "info", "stdout", line));
             }
         }
     }

@@ -88,7 +88,7 @@ public sealed class RunnerResultFile
                 return new FinalTaskResult("success", exitCode, result.Result, null, null, null, result.FinishedAt);
 
             if (status == "cancelled")
-                return new FinalTaskResult("cancelled", exitCode, result.Result, result.Error ?? "cancelled", NormalizeErrorCode(result.ErrorCode, result.Error ?? "cancelled"), result.ErrorMessage ?? "Task was cancelled.", result.FinishedAt);
+                return new FinalTaskResult("cancelled", exitCode, result.Result, result.Error ?? "cancelled", NormalizeErrorCode(result.ErrorCode ?? "cancelled", result.Error ?? "cancelled"), result.ErrorMessage ?? "Task was cancelled.", result.FinishedAt);
 
             var code = NormalizeErrorCode(result.ErrorCode, result.Error);
             return new FinalTaskResult("failed", exitCode, result.Result, result.Error ?? DefaultMessage(code), code, result.ErrorMessage ?? DefaultMessage(code), result.FinishedAt);

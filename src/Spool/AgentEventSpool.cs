@@ -315,7 +315,7 @@ public sealed class AgentEventSpool
                 sentCutoff);
             var deletedFailed = db.Execute(
                 "DELETE FROM outbox_events WHERE status = ? AND updated_at < ?",
-                "failed",
+                "quarantined",
                 failedCutoff);
 
             if (deletedSent + deletedFailed > 0)
@@ -798,7 +798,7 @@ public sealed class AgentEventSpool
 
     private static string? GetOptionalString(JsonElement root, string propertyName)
     {
-        if (!root.TryGetProperty(propertyName, out var value))
+        if (!root.TryGetProperty(propertyName, out var value) || value.ValueKind == JsonValueKind.Null)
         {
             return null;
         }

@@ -3,7 +3,8 @@
 
 It takes the arguments that the agent's RunnerCommandBuilder passes, decodes the task, writes the
 kinds of output lines the agent reads (plain, runner_event, task_log, task_event and a stderr INFO
-line), honours params.sleep_seconds, params.error and params.exit_code, and writes the result file.
+line), prints params.log as a plain line, honours params.sleep_seconds, params.error and
+params.exit_code, and writes the result file.
 """
 import argparse
 import base64
@@ -34,6 +35,8 @@ def main():
     leads = params.get("leads") or []
 
     print(f"runner started task {task_id}", flush=True)
+    if params.get("log"):
+        print(params["log"], flush=True)
     emit({"type": "runner_event", "level": "info", "event": "operation_started",
           "message": f"{task['operation']} on {task['platform']}", "data": {"task_id": task_id}})
     emit({"type": "task_log", "task_id": task_id, "operation_run_id": run_id, "level": "info",

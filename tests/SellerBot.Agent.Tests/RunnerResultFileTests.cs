@@ -63,6 +63,7 @@ public sealed class RunnerResultFileTests
     [InlineData("""{"status":"failed","error_code":"Account-Logout"}""", "failed", "account_logged_out")]
     [InlineData("""{"status":"failed","error_code":"unknown thing","error":"request timed out"}""", "failed", "runner_timeout")]
     [InlineData("""{"result":{}}""", "failed", "runner_failed")]
+    [InlineData("""{"status":"cancelled"}""", "cancelled", "task_cancelled")]
     public void ACleanExitFoldsTheRunnersStatusAndErrorCode(string json, string status, string code)
     {
         var final = Build(json, 0);

@@ -36,13 +36,15 @@ public sealed class TaskJobTests : IDisposable
     [Fact]
     public async Task RunTaskForwardsOutputSpoolsTheEventUntilAckedAndSendsTheResult()
     {
-        await _handler.HandleAsync(RunTask("t1", """{"leads":[{"name":"a"},{"name":"b"}]}"""), CancellationToken.None);
+        await _handler.HandleAsync(RunTask("t1", """{"leads":[{"name":"a"},{"name":"b"}],"log":"signed in with password=hunter2"}"""), CancellationToken.None);
         var frames = await ReadUntilAsync(_state.Outbound, frame => frame.Type() == "task_result");
 
         var types = frames.Select(frame => frame.Type()).ToList();
         Assert.Equal(["task_ack", "task_started"], types.Take(2));
         Assert.True(frames[0].GetProperty("accepted").GetBoolean());
-        Assert.Contains(frames, frame => frame.Type() == "runner_event" && frame.GetProperty("event").GetString() == "stdout");
+        // A plain line reaches the server masked, as the local log keeps it.
+        Assert.Contains(frames, frame => frame.Type() == "runner_event" && frame.GetProperty("event").GetString() == "stdout"
+            && frame.GetProperty("message").GetString() == "signed in with password=***");
         Assert.Contains("task_log", types);
         var taskEvent = frames.Single(frame => frame.Type() == "task_event");
         Assert.Equal(1, taskEvent.GetProperty("event_sequence").GetInt64());
