@@ -133,18 +133,18 @@ public sealed class ServerMessageHandler
         if (!ServerRunTaskMessageParser.TryParse(
             raw,
             out var message,
+            out var taskId,
             out var operationRunId,
-            out var platform,
             out var error))
         {
             _logger.LogError("{Error}", error);
-            // A failure result can be reported only when the run id was recovered; otherwise the
+            // A failure result can be reported only when the task id was recovered; otherwise the
             // error is only logged. The result uses exit code 1 and an empty output map.
-            if (!string.IsNullOrWhiteSpace(operationRunId))
+            if (!string.IsNullOrWhiteSpace(taskId))
             {
                 _state.QueueOutbound(OutgoingMessages.TaskResult(
-                    operationRunId,
-                    platform ?? string.Empty,
+                    taskId,
+                    operationRunId ?? string.Empty,
                     "failed",
                     1,
                     new Dictionary<string, object?>(),
