@@ -521,17 +521,17 @@ public sealed class RunnerProcessManager
     private void QueueStructuredRunnerEvent(TaskExecutionContext context, JsonElement payload)
     {
         // Missing or null fields fall back to "info", "runner_event" and an empty message.
-        var kind = payload.TryGetProperty("level", out var levelElement) ? levelElement.GetString() ?? "info" : "info";
-        var message = payload.TryGetProperty("event", out var eventElement) ? eventElement.GetString() ?? "runner_event" : "runner_event";
-        var text = payload.TryGetProperty("message", out var messageElement) ? messageElement.GetString() ?? "" : "";
+        var level = payload.TryGetProperty("level", out var levelElement) ? levelElement.GetString() ?? "info" : "info";
+        var eventName = payload.TryGetProperty("event", out var eventElement) ? eventElement.GetString() ?? "runner_event" : "runner_event";
+        var message = payload.TryGetProperty("message", out var messageElement) ? messageElement.GetString() ?? "" : "";
         // Data is kept only when it is an object or array; Clone makes it independent of the
         // parsed document's lifetime.
         var data = payload.TryGetProperty("data", out var dataElement) && dataElement.ValueKind is JsonValueKind.Object or JsonValueKind.Array
             ? dataElement.Clone()
             : (object)new Dictionary<string, object?>();
 
-        _state.QueueOutbound(OutgoingMessages.RunnerEvent(context.TaskId, context.OperationRunId, kind, message, text, data));
-        _jsonLog.WriteTask(context.TaskId, "runner_event_sent", new { kind, message });
+        _state.QueueOutbound(OutgoingMessages.RunnerEvent(context.TaskId, context.OperationRunId, level, eventName, message, data));
+        _jsonLog.WriteTask(context.TaskId, "runner_event_sent", new { kind = level, message = eventName });
     }
 
     private void QueueStructuredTaskLog(TaskExecutionContext context, JsonElement payload)
