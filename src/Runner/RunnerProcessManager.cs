@@ -411,19 +411,18 @@ public sealed class RunnerProcessManager
                 break;
             }
 
-            var raw = line;
             // Every line, task events included, resets the idle timer.
             context.TouchRunnerOutput();
-            var parsed = _outputParser.ParseStdout(raw);
+            var parsed = _outputParser.ParseStdout(line);
             if (parsed.Kind == RunnerOutputKind.TaskEvent)
             {
                 // The raw line goes to the spool before masking and truncation, so the spooled
                 // JSON arrives whole.
-                await HandleTaskEventStdoutAsync(context, raw, cancellationToken);
+                await HandleTaskEventStdoutAsync(context, line, cancellationToken);
                 continue;
             }
 
-            line = TruncateLine(raw);
+            line = TruncateLine(line);
             _jsonLog.AppendRunnerLine(context.TaskId, stderr: false, line);
             _logger.LogDebug("Runner stdout: {Line}", line);
 
