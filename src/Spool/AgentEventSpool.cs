@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using SQLite;
 using SellerBot.Agent.Config;
-using SellerBot.Agent.Spool;
 using SellerBot.Agent.Storage;
 
 namespace SellerBot.Agent.Spool;
@@ -15,7 +14,7 @@ public sealed class AgentEventSpool
 {
     private readonly SellerBotPaths _paths;
     private readonly AgentConfig _config;
-    private readonly Microsoft.Extensions.Logging.ILogger<AgentEventSpool> _logger;
+    private readonly ILogger<AgentEventSpool> _logger;
     /// <summary>
     /// SemaphoreSlim is not reentrant. EnsureInitializedAsync takes this lock itself, so it has to
     /// be awaited before WaitAsync, never while holding the lock.
@@ -25,7 +24,7 @@ public sealed class AgentEventSpool
 
     public AgentEventSpool(
         SellerBotPaths paths,
-        Microsoft.Extensions.Logging.ILogger<AgentEventSpool> logger)
+        ILogger<AgentEventSpool> logger)
         : this(paths, new AgentConfig(), logger)
     {
     }
@@ -33,7 +32,7 @@ public sealed class AgentEventSpool
     public AgentEventSpool(
         SellerBotPaths paths,
         AgentConfig config,
-        Microsoft.Extensions.Logging.ILogger<AgentEventSpool> logger)
+        ILogger<AgentEventSpool> logger)
     {
         _paths = paths;
         _config = config;
